@@ -13,49 +13,44 @@ using Ixbemex;
 
 internal partial class Module1
 {
-	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+	[DllImport("libstdc++.so.6", EntryPoint = "_Znwm", CallingConvention = CallingConvention.Cdecl)]
+	[MethodImpl(MethodImplOptions.PreserveSig)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern unsafe void *@new(ulong p0);
 
-	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+	[DllImport("libstdc++.so.6", EntryPoint = "_ZdlPvm", CallingConvention = CallingConvention.Cdecl)]
+	[MethodImpl(MethodImplOptions.PreserveSig)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern unsafe void delete(void *p0, ulong p1);
 
-	[DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
-	[MethodImpl(MethodImplOptions.Unmanaged)]
+	[DllImport("hostcore", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern unsafe void ffree_(void **p0);
 
-	[DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
-	[MethodImpl(MethodImplOptions.Unmanaged)]
+	[DllImport("hostcore", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern unsafe char *wcstok(char *p0, char *p1, char **p2);
 
-	[MethodImpl(MethodImplOptions.Unmanaged)]
-	[DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+	[DllImport("hostcore", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
 	[SuppressUnmanagedCodeSecurity]
 	[return: MarshalAs(UnmanagedType.U1)]
 	internal static extern unsafe bool falloc_(ulong p0, void **p1, [MarshalAs(UnmanagedType.U1)] bool p2, [MarshalAs(UnmanagedType.U1)] bool p3);
 
-	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
-	[DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+	[DllImport("hostcore", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
 	[return: MarshalAs(UnmanagedType.U1)]
 	internal static extern unsafe bool frealloc_(ulong p0, void **p1);
 
-	[DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+	[DllImport("hostcore", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
 	[SuppressUnmanagedCodeSecurity]
-	[MethodImpl(MethodImplOptions.Unmanaged)]
 	internal static extern unsafe void ReportError(eErrorLevel p0, int p1, char *p2, _GUID *p3, int p4, char *p5, char *p6);
 
-	[MethodImpl(MethodImplOptions.Unmanaged)]
-	[DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+	[DllImport("hostcore", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
 	[SuppressUnmanagedCodeSecurity]
 	[return: MarshalAs(UnmanagedType.U1)]
 	internal static extern unsafe bool GetMem_(ulong p0, void **p1, [MarshalAs(UnmanagedType.U1)] bool p2);
 
-	[MethodImpl(MethodImplOptions.Unmanaged)]
-	[DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+	[DllImport("hostcore", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
 	[SuppressUnmanagedCodeSecurity]
 	[return: MarshalAs(UnmanagedType.U1)]
 	internal static extern unsafe bool RectsEqual(DRECT *p0, DRECT *p1);
@@ -147,6 +142,12 @@ internal partial class Module1
 	{
 	}
 
+	internal unsafe static ImageRegistrationInfoImpl *InitImageRegistrationInfo(ImageRegistrationInfoImpl *info)
+	{
+		NativeMemory.Clear(info, (nuint)sizeof(ImageRegistrationInfoImpl));
+		return info;
+	}
+
 	internal unsafe static ImageRegistrationInfo *CreateImageRegistrationInfo()
 	{
 		// The 56-byte block is released in the finally only if initialisation throws before the
@@ -203,7 +204,7 @@ internal partial class Module1
 	internal unsafe static void Raster_SetError(int iErrorNum, int iResID, char *pchErrorString)
 	{
 		// Always reported at error level, with no component GUID and no second message.
-		ReportError(eErrorLevel.eError, iErrorNum, iResID, pchErrorString, null);
+		ReportError(eErrorLevel.eError, null, iErrorNum, iResID, pchErrorString, null);
 	}
 
 	[return: MarshalAs(UnmanagedType.U1)]
@@ -350,6 +351,11 @@ internal partial class Module1
 		return !RectsEqual(lhs, rhs);
 	}
 
+	internal unsafe static void ReleaseReceiverWrapper(WmsClientEventReceiverWrapper *wrapper)
+	{
+		FreeReceiverHandle((ReceiverHandle *)wrapper);
+	}
+
 	internal unsafe static void *DestroyReceiverWrapper(WmsClientEventReceiverWrapper *wrapper, uint flags)
 	{
 		ReleaseReceiverWrapper(wrapper);
@@ -390,6 +396,12 @@ internal partial class Module1
 	internal unsafe static void ReleaseMapDefinition(WMSMapDefinition *definition)
 	{
 		FreeWmsClientHandle((WmsClientHandle *)definition);
+	}
+
+	internal unsafe static void ReleaseWmsInstanceInfo(WMSImageInfoImpl.WMSInstanceInfo *info)
+	{
+		ReleaseReceiverWrapper(&info->receiverWrapper);
+		ReleaseMapDefinition(&info->mapDefinition);
 	}
 
 	internal unsafe static void *DestroyWmsInstanceInfo(WMSImageInfoImpl.WMSInstanceInfo *info, uint flags)

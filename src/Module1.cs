@@ -117,29 +117,32 @@ internal partial class Module1
 
 	internal unsafe static int GetBandCount(ImageInfoImpl *info)
 	{
-		return 0;
+		return info->bandCount;
 	}
 
 	internal unsafe static int GetDataType(ImageInfoImpl *info)
 	{
-		return 0;
+		return info->dataType;
 	}
 
 	internal unsafe static int GetPixelDepth(ImageInfoImpl *info)
 	{
-		return 0;
+		return info->pixelDepth;
 	}
 
 	internal unsafe static void SetBandCount(ImageInfoImpl *info, int value)
 	{
+		info->bandCount = value;
 	}
 
 	internal unsafe static void SetDataType(ImageInfoImpl *info, int value)
 	{
+		info->dataType = value;
 	}
 
 	internal unsafe static void SetPixelDepth(ImageInfoImpl *info, int value)
 	{
+		info->pixelDepth = value;
 	}
 
 	internal unsafe static ImageRegistrationInfoImpl *InitImageRegistrationInfo(ImageRegistrationInfoImpl *info)

@@ -19,6 +19,11 @@ internal struct ImageRegistrationInfo
 
 internal struct ImageInfoImpl
 {
+	internal int bandCount;
+
+	internal int dataType;
+
+	internal int pixelDepth;
 }
 
 [StructLayout(LayoutKind.Sequential, Size = 16)]

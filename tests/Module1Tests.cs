@@ -96,6 +96,18 @@ public unsafe class Module1Tests
 	}
 
 	[Fact]
+	public void ImageInfoGivesBackWhatIsSet()
+	{
+		ImageInfoImpl info = default;
+		Module1.SetBandCount(&info, 3);
+		Module1.SetDataType(&info, 5);
+		Module1.SetPixelDepth(&info, 24);
+		Assert.Equal(3, Module1.GetBandCount(&info));
+		Assert.Equal(5, Module1.GetDataType(&info));
+		Assert.Equal(24, Module1.GetPixelDepth(&info));
+	}
+
+	[Fact]
 	public void CreateImageRegistrationInfoGivesAZeroedBlock()
 	{
 		byte *used = (byte *)Module1.@new(56);

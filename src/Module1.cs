@@ -1,12 +1,9 @@
 using System;
 using System.Diagnostics;
-using System.Drawing.Imaging;
 using System.IO;
 using System.Runtime.CompilerServices;
-using System.Runtime.ConstrainedExecution;
 using System.Runtime.InteropServices;
 using System.Security;
-using System.Security.Permissions;
 using TeltaTro.CoreTypes;
 using TeltaTro.Wms;
 using Ixbemex;

@@ -13,44 +13,44 @@ internal partial class Module1
 	[DllImport("libstdc++.so.6", EntryPoint = "_Znwm", CallingConvention = CallingConvention.Cdecl)]
 	[MethodImpl(MethodImplOptions.PreserveSig)]
 	[SuppressUnmanagedCodeSecurity]
-	internal static extern unsafe void *@new(ulong p0);
+	internal static extern unsafe void *@new(ulong size);
 
 	[DllImport("libstdc++.so.6", EntryPoint = "_ZdlPvm", CallingConvention = CallingConvention.Cdecl)]
 	[MethodImpl(MethodImplOptions.PreserveSig)]
 	[SuppressUnmanagedCodeSecurity]
-	internal static extern unsafe void delete(void *p0, ulong p1);
+	internal static extern unsafe void delete(void *ptr, ulong size);
 
 	[DllImport("hostcore", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
 	[SuppressUnmanagedCodeSecurity]
-	internal static extern unsafe void ffree_(void **p0);
+	internal static extern unsafe void ffree_(void **ptr);
 
 	[DllImport("hostcore", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
 	[SuppressUnmanagedCodeSecurity]
-	internal static extern unsafe char *wcstok(char *p0, char *p1, char **p2);
-
-	[DllImport("hostcore", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
-	[SuppressUnmanagedCodeSecurity]
-	[return: MarshalAs(UnmanagedType.U1)]
-	internal static extern unsafe bool falloc_(ulong p0, void **p1, [MarshalAs(UnmanagedType.U1)] bool p2, [MarshalAs(UnmanagedType.U1)] bool p3);
-
-	[SuppressUnmanagedCodeSecurity]
-	[DllImport("hostcore", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
-	[return: MarshalAs(UnmanagedType.U1)]
-	internal static extern unsafe bool frealloc_(ulong p0, void **p1);
-
-	[DllImport("hostcore", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
-	[SuppressUnmanagedCodeSecurity]
-	internal static extern unsafe void ReportError(eErrorLevel p0, int p1, char *p2, _GUID *p3, int p4, char *p5, char *p6);
+	internal static extern unsafe char *wcstok(char *_String, char *_Delimiter, char **_Context);
 
 	[DllImport("hostcore", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
 	[SuppressUnmanagedCodeSecurity]
 	[return: MarshalAs(UnmanagedType.U1)]
-	internal static extern unsafe bool GetMem_(ulong p0, void **p1, [MarshalAs(UnmanagedType.U1)] bool p2);
+	internal static extern unsafe bool falloc_(ulong size, void **pPtr, [MarshalAs(UnmanagedType.U1)] bool Pool, [MarshalAs(UnmanagedType.U1)] bool zeroMem);
+
+	[SuppressUnmanagedCodeSecurity]
+	[DllImport("hostcore", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+	[return: MarshalAs(UnmanagedType.U1)]
+	internal static extern unsafe bool frealloc_(ulong size, void **pPtrInOut);
+
+	[DllImport("hostcore", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+	[SuppressUnmanagedCodeSecurity]
+	internal static extern unsafe void ReportError(eErrorLevel iErrorLevel, int iResourceID, char *pText, _GUID *ComponentGUID, int iErrorID, char *pMsg0, char *pMsg1);
 
 	[DllImport("hostcore", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
 	[SuppressUnmanagedCodeSecurity]
 	[return: MarshalAs(UnmanagedType.U1)]
-	internal static extern unsafe bool RectsEqual(DRECT *p0, DRECT *p1);
+	internal static extern unsafe bool GetMem_(ulong size, void **pPtrInOut, [MarshalAs(UnmanagedType.U1)] bool bOnlyGrow);
+
+	[DllImport("hostcore", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+	[SuppressUnmanagedCodeSecurity]
+	[return: MarshalAs(UnmanagedType.U1)]
+	internal static extern unsafe bool RectsEqual(DRECT *lhs, DRECT *rhs);
 
 	[return: MarshalAs(UnmanagedType.U1)]
 	internal unsafe static bool IsChangeAccepted(RasterImageInfoImpl *info, MIChangeManager *changeManager, MIWMSEventSink *eventSink)

@@ -293,11 +293,11 @@ internal partial class Module1
 	}
 
 	[SpecialName]
-	internal unsafe static WmsClientHandle *AssignWmsClientHandle(WmsClientHandle *handle, WmsClientHandle *r)
+	internal unsafe static WmsClientHandle *AssignWmsClientHandle(WmsClientHandle *handle, WmsClientHandle *source)
 	{
 		// Reads the source's stored handle value; the source must hold a live handle, or the
 		// conversion back to a GCHandle fails.
-		IntPtr intPtr = new IntPtr(*(long *)r);
+		IntPtr intPtr = new IntPtr(*(long *)source);
 		IntPtr intPtr2 = default(IntPtr);
 		GCHandle gCHandle = (GCHandle)intPtr;
 		// A fresh handle is allocated to the same client, not a copy of the source handle value.
@@ -336,9 +336,9 @@ internal partial class Module1
 		*(long *)handle = 0L;
 	}
 
-	internal unsafe static ReceiverHandle *SetReceiverHandle(ReceiverHandle *handle, WmsClientEventReceiver t)
+	internal unsafe static ReceiverHandle *SetReceiverHandle(ReceiverHandle *handle, WmsClientEventReceiver receiver)
 	{
-		IntPtr intPtr = (IntPtr)GCHandle.Alloc(t);
+		IntPtr intPtr = (IntPtr)GCHandle.Alloc(receiver);
 		*(long *)handle = (long)intPtr.ToPointer();
 		return handle;
 	}
@@ -449,9 +449,9 @@ internal partial class Module1
 		return definition;
 	}
 
-	internal unsafe static WmsClientHandle *SetWmsClientHandle(WmsClientHandle *handle, WmsClient t)
+	internal unsafe static WmsClientHandle *SetWmsClientHandle(WmsClientHandle *handle, WmsClient client)
 	{
-		IntPtr intPtr = (IntPtr)GCHandle.Alloc(t);
+		IntPtr intPtr = (IntPtr)GCHandle.Alloc(client);
 		*(long *)handle = (long)intPtr.ToPointer();
 		return handle;
 	}

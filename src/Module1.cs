@@ -298,11 +298,10 @@ internal partial class Module1
 		// Reads the source's stored handle value; the source must hold a live handle, or the
 		// conversion back to a GCHandle fails.
 		IntPtr intPtr = new IntPtr(*(long *)source);
-		IntPtr intPtr2 = default(IntPtr);
 		GCHandle gCHandle = (GCHandle)intPtr;
 		// A fresh handle is allocated to the same client, not a copy of the source handle value.
 		// Each holder then frees its own handle without invalidating the other.
-		intPtr2 = (IntPtr)GCHandle.Alloc(gCHandle.Target);
+		IntPtr intPtr2 = (IntPtr)GCHandle.Alloc(gCHandle.Target);
 		*(long *)handle = (long)intPtr2.ToPointer();
 		return handle;
 	}

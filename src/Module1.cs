@@ -150,13 +150,13 @@ internal partial class Module1
 
 	internal unsafe static ImageRegistrationInfo *CreateImageRegistrationInfo()
 	{
-		// The 56-byte block is released in the finally only if initialisation throws before the
-		// flag is set. On a null allocation the method returns null, with nothing to free.
+		// The 56-byte block is released in the finally only if initialisation throws before
+		// initialized is set. On a null allocation the method returns null, with nothing to free.
 		ImageRegistrationInfoImpl *ptrImageRegistrationInfoImpl = (ImageRegistrationInfoImpl *)@new(56uL);
-		bool flag;
+		bool initialized;
 		checked
 		{
-			flag = false;
+			initialized = false;
 			ImageRegistrationInfoImpl *result;
 			try
 			{
@@ -165,17 +165,17 @@ internal partial class Module1
 					// The caller owns the returned block once InitImageRegistrationInfo has run;
 					// it is no longer freed here.
 					result = InitImageRegistrationInfo(ptrImageRegistrationInfoImpl);
-					flag = true;
+					initialized = true;
 				}
 				else
 				{
 					result = null;
-					flag = true;
+					initialized = true;
 				}
 			}
 			finally
 			{
-				if (!flag)
+				if (!initialized)
 				{
 					delete(ptrImageRegistrationInfoImpl, 56uL);
 				}

@@ -9,7 +9,7 @@ if (args.Length != 1)
 
 unsafe
 {
-	var info = (WMSImageInfoImpl.WMSInstanceInfo *)Module1.@new(592);
+	var info = (WMSImageInfoImpl.WMSInstanceInfo *)Module1.@new((ulong)sizeof(WMSImageInfoImpl.WMSInstanceInfo));
 	fixed (char *name = args[0])
 	{
 		Module1.CreateMapDefinition(&info->mapDefinition, name);

@@ -152,7 +152,7 @@ internal partial class Module1
 	{
 		// The 56-byte block is released in the finally only if initialisation throws before
 		// initialized is set. On a null allocation the method returns null, with nothing to free.
-		ImageRegistrationInfoImpl *ptrImageRegistrationInfoImpl = (ImageRegistrationInfoImpl *)@new(56uL);
+		ImageRegistrationInfoImpl *ptrImageRegistrationInfoImpl = (ImageRegistrationInfoImpl *)@new((ulong)sizeof(ImageRegistrationInfoImpl));
 		bool initialized;
 		checked
 		{
@@ -177,7 +177,7 @@ internal partial class Module1
 			{
 				if (!initialized)
 				{
-					delete(ptrImageRegistrationInfoImpl, 56uL);
+					delete(ptrImageRegistrationInfoImpl, (ulong)sizeof(ImageRegistrationInfoImpl));
 				}
 			}
 			return (ImageRegistrationInfo *)result;
@@ -365,7 +365,7 @@ internal partial class Module1
 			if ((flags & 1) != 0)
 			{
 				// 8 bytes matches the single handle slot the wrapper holds.
-				delete(wrapper, 8uL);
+				delete(wrapper, (ulong)sizeof(WmsClientEventReceiverWrapper));
 			}
 			return wrapper;
 		}
@@ -386,7 +386,7 @@ internal partial class Module1
 			if ((flags & 1) != 0)
 			{
 				// 8 bytes is the size of the handle slot this definition holds.
-				delete(definition, 8uL);
+				delete(definition, (ulong)sizeof(WMSMapDefinition));
 			}
 			return definition;
 		}
@@ -413,7 +413,7 @@ internal partial class Module1
 			{
 				// 592 bytes is the size this instance-info block is released with; it must agree
 				// with the size it was allocated with.
-				delete(info, 592uL);
+				delete(info, (ulong)sizeof(WMSImageInfoImpl.WMSInstanceInfo));
 			}
 			return info;
 		}
